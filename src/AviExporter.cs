@@ -300,9 +300,6 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
             bool result = false;
             //暂时不能支持压缩
             compress = false;
-            // The total comes from NumberOfFrames, while the loop walks Frames.Values, so the
-            // count reported and the frames written need not match.
-            int totalCount = mutilFrameInstance.ImageDataset.NumberOfFrames;
             int completed = 0;
 
             // renderParams must not be null in this overload, since Clone is called on it
@@ -335,6 +332,10 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
                 }
                 // When the file cannot be loaded the method returns false and no frame is written.
                 if (!mutilFrameInstance.Loaded) return result;
+
+                // The total comes from NumberOfFrames, while the loop walks Frames.Values, so the
+                // count reported and the frames written need not match.
+                int totalCount = mutilFrameInstance.ImageDataset.NumberOfFrames;
 
                 // Frames are written in the enumeration order of Frames.Values.
                 foreach (IImageGraphic igraphic in mutilFrameInstance.ImageDataset.Frames.Values)
