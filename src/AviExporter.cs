@@ -331,7 +331,11 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
                     mutilFrameInstance.LoadFile();
                 }
                 // When the file cannot be loaded the method returns false and no frame is written.
-                if (!mutilFrameInstance.Loaded) return result;
+                if (!mutilFrameInstance.Loaded)
+                {
+                    Avi.Close();
+                    return result;
+                }
 
                 // The total comes from NumberOfFrames, while the loop walks Frames.Values, so the
                 // count reported and the frames written need not match.
@@ -515,7 +519,11 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
                 {
                     mutilFrameInstance.LoadFile();
                 }
-                if (!mutilFrameInstance.Loaded) return result;
+                if (!mutilFrameInstance.Loaded)
+                {
+                    Avi.Close();
+                    return result;
+                }
 
                 // Every frame uses the same caller-supplied renderParams, so all frames share its
                 // rectangles and inversion.
