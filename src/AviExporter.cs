@@ -289,13 +289,13 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
         /// <summary>
         /// export a time serial instace into AVI
         /// </summary>
-        /// <param name="mutilFrameInstance"></param>
+        /// <param name="multiFrameInstance"></param>
         /// <param name="renderParams"></param>
         /// <param name="saveFileName"></param>
         /// <param name="callback"></param>
         /// <param name="compress"></param>
         /// <returns></returns>
-        public bool ExportAvi(MInstance mutilFrameInstance, GraphicRenderParams renderParams, string saveFileName, AviExportProgressEventHandler callback, bool compress = true)
+        public bool ExportAvi(MInstance multiFrameInstance, GraphicRenderParams renderParams, string saveFileName, AviExportProgressEventHandler callback, bool compress = true)
         {
             bool result = false;
             //暂时不能支持压缩
@@ -326,12 +326,12 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
 
                 Avi.Open(saveFileName, _frameRate);
 
-                if (!mutilFrameInstance.Loaded)
+                if (!multiFrameInstance.Loaded)
                 {
-                    mutilFrameInstance.LoadFile();
+                    multiFrameInstance.LoadFile();
                 }
                 // When the file cannot be loaded the method returns false and no frame is written.
-                if (!mutilFrameInstance.Loaded)
+                if (!multiFrameInstance.Loaded)
                 {
                     Avi.Close();
                     return result;
@@ -339,10 +339,10 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
 
                 // The total comes from NumberOfFrames, while the loop walks Frames.Values, so the
                 // count reported and the frames written need not match.
-                int totalCount = mutilFrameInstance.ImageDataset.NumberOfFrames;
+                int totalCount = multiFrameInstance.ImageDataset.NumberOfFrames;
 
                 // Frames are written in the enumeration order of Frames.Values.
-                foreach (IImageGraphic igraphic in mutilFrameInstance.ImageDataset.Frames.Values)
+                foreach (IImageGraphic igraphic in multiFrameInstance.ImageDataset.Frames.Values)
                 {
                     if (Stop) break;
                     try
@@ -351,7 +351,7 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
                         renderParam.SrcViewableRectangle = new Rectangle(0, 0, igraphic.PixelCols, igraphic.PixelRows);
                         // Modality comes from the parent series, so it is the same for every
                         // frame; only the graphic type can change the inversion between frames.
-                        if (mutilFrameInstance.ParentSeries.Modality.Equals("PT") && igraphic.Type == GraphicType.Mono)
+                        if (multiFrameInstance.ParentSeries.Modality.Equals("PT") && igraphic.Type == GraphicType.Mono)
                         {
                             renderParam.Inverted = true;
                         }
@@ -485,11 +485,11 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
         /// export multiple frame instance into AVI
         /// </summary>
         /// <param name="renderParams"></param>
-        /// <param name="mutilFrameInstance"></param>
+        /// <param name="multiFrameInstance"></param>
         /// <param name="saveFileName"></param>
         /// <param name="compress"></param>
         /// <returns></returns>
-        public bool ExportAvi(GraphicRenderParams renderParams, MInstance mutilFrameInstance, string saveFileName, bool compress = true)
+        public bool ExportAvi(GraphicRenderParams renderParams, MInstance multiFrameInstance, string saveFileName, bool compress = true)
         {
             bool result = false;
             //暂时不能支持压缩
@@ -515,11 +515,11 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
 
                 Avi.Open(saveFileName, _frameRate);
 
-                if (!mutilFrameInstance.Loaded)
+                if (!multiFrameInstance.Loaded)
                 {
-                    mutilFrameInstance.LoadFile();
+                    multiFrameInstance.LoadFile();
                 }
-                if (!mutilFrameInstance.Loaded)
+                if (!multiFrameInstance.Loaded)
                 {
                     Avi.Close();
                     return result;
@@ -527,7 +527,7 @@ namespace Melvavan.ImageViewer.Exporter.AVIExporter
 
                 // Every frame uses the same caller-supplied renderParams, so all frames share its
                 // rectangles and inversion.
-                foreach (IImageGraphic igraphic in mutilFrameInstance.ImageDataset.Frames.Values)
+                foreach (IImageGraphic igraphic in multiFrameInstance.ImageDataset.Frames.Values)
                 {
                     try
                     {
